@@ -128,7 +128,7 @@ namespace PritaRel.ConfigDescEditor
             if (!CheckFileChanged("New configuration descriptor")) return;
 
             // On load failure the current tree, FileName and FileChanged are left as they were.
-            if (open(@"config-desc-default.jso"))
+            if (open(@"config-desc-default.json"))
             {
                 FileName = "";
                 OnFileNameChanged?.Invoke("");
@@ -320,14 +320,12 @@ namespace PritaRel.ConfigDescEditor
 
                     // when the "Cancel" button is clicked
                     case UserInputResponse.Cancel:
-                        // cancelled, do nothing
+                        cancelled = true;
                         break;
 
                     // when the "Discard" button is clicked
                     case UserInputResponse.Discard:
-                        // As written, Discard returns false (stop) and Cancel returns true
-                        // (continue).
-                        cancelled = true;
+                        // the changes are dropped, go on
                         break;
 
                     default:

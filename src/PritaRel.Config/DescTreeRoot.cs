@@ -18,17 +18,17 @@ namespace PritaRel.Config
         /// <summary>
         /// What changed in each version of the descriptor.
         /// </summary>
-        public List<DescVersionChange> VersionChanges;
+        public IReadOnlyList<DescVersionChange> VersionChanges;
 
         /// <summary>
         /// The devices, each with its variables.
         /// </summary>
-        public List<DeviceIndexData> Devices;
+        public IReadOnlyList<DeviceIndexData> Devices;
 
         /// <summary>
         /// The groups of variables that the user sets and gets in one update.
         /// </summary>
-        public List<UpdateIndexData> UpdateUserSetGet;
+        public IReadOnlyList<UpdateIndexData> UpdateUserSetGet;
 
         /// <summary>
         /// The board: its parameter partitions and USB settings.
@@ -38,7 +38,7 @@ namespace PritaRel.Config
         /// <summary>
         /// The errors reported to the user.
         /// </summary>
-        public List<UserError> UserErrors;
+        public IReadOnlyList<UserError> UserErrors;
     }
 
     /// <summary>
@@ -86,7 +86,7 @@ namespace PritaRel.Config
         /// <summary>
         /// The variables, in the order of their layout.
         /// </summary>
-        public List<DescTreeVar> Variables;
+        public IReadOnlyList<DescTreeVar> Variables;
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ namespace PritaRel.Config
         /// <summary>
         /// The partitions of the board's parameters.
         /// </summary>
-        public List<DescTreePartition> Parameters;
+        public IReadOnlyList<DescTreePartition> Parameters;
 
         /// <summary>
         /// The board's USB settings.

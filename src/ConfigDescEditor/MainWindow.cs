@@ -156,7 +156,7 @@ namespace PritaRel
                 // callback when off line data filename changed
                 m_menu.OnFileNameChanged += (x_filename) =>
                 {
-                    Title = "Json Config Desc Editor : " + Path.GetFileName(x_filename);
+                    Title = "Json Config Desc Editor : " + System.IO.Path.GetFileName(x_filename);
                     m_fileNameLabel.Markup = "<span font='12'><b>" + m_filename + "</b>" + x_filename + "</span>";
                 };
 
