@@ -206,6 +206,13 @@ namespace PritaRel
                     // depend on its contents.
                     TreeIter l_newChildIter = m_treeStore.InsertWithValues(l_parent, l_newDi.ArrayItemIndex, l_newDi.DisplayName, l_newDi);
                     AddChildrenToTreeStore(l_newDi, l_newChildIter);
+                    // Every later sibling is now one index further on, so its row is renamed.
+                    for (int i = l_newDi.ArrayItemIndex + 1; i < x_di.Parent.Children.Count; ++i)
+                    {
+                        TreeIter l_iter;
+                        m_treeStore.IterNthChild(out l_iter, l_parent, i);
+                        m_treeStore.SetValue(l_iter, 0, x_di.Parent.Children.ElementAt(i).DisplayName);
+                    }
                     CheckAndChangeTitle();
                 }
             }
@@ -381,6 +388,7 @@ namespace PritaRel
                                 int nChild = l_dataInfo.Children.Count;
                                 // clear all data
                                 l_dataInfo.ClearData();
+                                m_dataInfoCopied = null;
                                 // Update tree panel
                                 m_treeStore.SetValue(x_iter, 0, l_dataInfo.DisplayName);
                                 // Children are removed from last to first so each index still
@@ -440,6 +448,7 @@ namespace PritaRel
                                 TreeIter l_parent;
                                 m_treeStore.IterParent(out l_parent, x_iter);
                                 int l_childIndex = l_dataInfo.Parent.RemoveArrayItem(l_dataInfo);
+                                m_dataInfoCopied = null;
                                 m_treeStore.Remove(ref x_iter);
                                 m_treeStore.SetValue(l_parent, 0, l_dataInfo.Parent.DisplayName);
                                 // The parent's DataInfo is stored again along with its refreshed
