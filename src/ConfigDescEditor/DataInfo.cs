@@ -396,9 +396,11 @@ namespace PritaRel.ConfigDescEditor
             }
             else if (IsArrayType(x_type))
             {
-                // GetElementType works only for T[] types. For any other enumerable type that
-                // reaches this branch it returns null, and Array.CreateInstance then throws.
-                return Array.CreateInstance(x_type.GetElementType(), 0);
+                // GetElementType works only for T[] types. Any other enumerable type, such as
+                // List<T>, gets an empty List<T> of its generic arguments.
+                if (x_type.IsArray)
+                    return Array.CreateInstance(x_type.GetElementType(), 0);
+                return Activator.CreateInstance(typeof(List<>).MakeGenericType(x_type.GenericTypeArguments));
             }
             else
             {
@@ -461,13 +463,12 @@ namespace PritaRel.ConfigDescEditor
                     // A ReadOnlyCollection cannot change, so its content is copied into a new
                     // List<T>, edited, wrapped again and written back into the parent's member.
                     var l_list = (IList)Activator.CreateInstance(l_listType, Parent.Data);
-                    // IndexOf and Remove work by equality. With duplicate items, or value types,
-                    // the first equal item is the one moved, which can differ from this node's
-                    // position.
-                    var l_index = l_list.IndexOf(Data);
+                    // The item is found by this node's position, not by equality, so duplicate
+                    // items move the right one.
+                    var l_index = l_arrayIndex;
                     var l_itemData = Data;
 
-                    l_list.Remove(Data);
+                    l_list.RemoveAt(l_index);
                     l_list.Insert(x_up ? l_index - 1 : l_index + 1, l_itemData);
 
                     Parent.UpdateData(l_list.GetType().GetMethod("AsReadOnly").Invoke(l_list, null) as IList);
@@ -478,10 +479,10 @@ namespace PritaRel.ConfigDescEditor
                 }
                 else if (Parent.Data is IList l_list) // List
                 {
-                    var l_index = l_list.IndexOf(Data);
+                    var l_index = l_arrayIndex;
                     var l_itemData = Data;
 
-                    l_list.Remove(Data);
+                    l_list.RemoveAt(l_index);
                     l_list.Insert(x_up ? l_index - 1 : l_index + 1, l_itemData);
 
                     var l_tmpDataInfo = Parent.m_children[l_newArrayIndex];
@@ -506,7 +507,8 @@ namespace PritaRel.ConfigDescEditor
         {
             // Copies the source subtree into this new node, matching children by index. An inner
             // child that is not null is first created empty here and then filled in recursively.
-            // Collection items are added one by one with the source item's type.
+            // Collection items are added one by one with the source item's type, and plain items
+            // take the source item's value.
             for (var i = 0; i < x_source.Children.Count; i++)
             {
                 if (x_source.Children[i].IsLeaf)
@@ -516,12 +518,17 @@ namespace PritaRel.ConfigDescEditor
                 }
                 else if (x_source.Children[i].Data != null)
                 {
+                    // A member that the new object's constructor already filled is created anew.
+                    if (Children[i].Data != null)
+                        Children[i].ClearData();
                     Children[i].CreateData();
                     if (Children[i].IsArray)
                     {
                         foreach (var l_child in x_source.Children[i].Children)
                         {
                             var l_newChild = Children[i].AddArrayItem(l_child.DataType);
+                            if (l_child.IsLeaf)
+                                l_newChild.UpdateData(l_child.Data);
                             l_newChild.CreateAndPasteItem(l_child);
                         }
                     }
@@ -569,13 +576,13 @@ namespace PritaRel.ConfigDescEditor
             {
                 var l_listType = typeof(List<>).MakeGenericType(Parent.DataType.GenericTypeArguments);
                 var l_list = (IList)Activator.CreateInstance(l_listType, Parent.Data);
-                var l_childDataInfomationToinsert = l_list.IndexOf(Data);
+                var l_childDataInfomationToinsert = l_index;
                 l_list.Insert(l_childDataInfomationToinsert , l_itemData);
                 Parent.UpdateData(l_list.GetType().GetMethod("AsReadOnly").Invoke(l_list, null) as IList);
             }
             else if (Parent.Data is IList l_list) // List
             {
-                var l_childDataInfomationToinsert = l_list.IndexOf(Data);
+                var l_childDataInfomationToinsert = l_index;
                 l_list.Insert(l_childDataInfomationToinsert, l_itemData);
             }
             else // Dictionary
@@ -844,7 +851,8 @@ namespace PritaRel.ConfigDescEditor
             {
                 var l_dict = Data as IDictionary;
                 var l_itemDataType = l_itemData.GetType();
-                // A dictionary item is built as a KeyValuePair. A null key or value becomes "New".
+                // A dictionary item is built as a KeyValuePair. A null key becomes "New", and so
+                // does a null value that can hold a string; any other null value is a new object.
                 // When that key is already taken, a string key stops the add and returns null, and
                 // any other key is replaced by the entry count cast to Byte, which assumes the
                 // dictionary has byte keys.
@@ -860,7 +868,8 @@ namespace PritaRel.ConfigDescEditor
                     else
                         l_key = (Byte)l_dict.Count;
                 }
-                var l_value = l_itemDataType.GetProperty("Value").GetValue(l_itemData, null) ?? "New";
+                var l_valueType = l_itemDataType.GenericTypeArguments[1];
+                var l_value = l_itemDataType.GetProperty("Value").GetValue(l_itemData, null) ?? (l_valueType.IsAssignableFrom(typeof(string)) ? "New" : CreateDataForType(l_valueType));
                 l_dict.Add(l_key, l_value);
             }
 

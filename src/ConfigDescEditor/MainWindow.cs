@@ -255,11 +255,12 @@ namespace PritaRel
                         }
                         // The moved item ends in the upper slot when moving up and in the lower
                         // slot when moving down. It is selected again so a repeated Move keeps
-                        // acting on the same item.
+                        // acting on the same item, and the panel is rebuilt on its new row.
                         TreeIter l_iterNew = l_newIter[x_up ? 0 : 1];
                         m_treeStore.IterParent(out l_iterParent, l_iterNew);
                         m_treeView.ExpandToPath(m_treeStore.GetPath(l_iterParent));
                         m_treeView.Selection.SelectIter(l_iterNew);
+                        UpdatePropertiesBox(l_iterNew);
                         CheckAndChangeTitle();
                     }
                 }
@@ -699,10 +700,10 @@ namespace PritaRel
                     {
                         int l_index = Array.IndexOf(l_array, l_replacedText);
                         // The flag must be set before Active is assigned, because the assignment
-                        // raises Changed right away.
-                        l_skipComboRefresh = true;// to avoid re-entrant when reverting combo box, this test solve it
+                        // raises Changed right away; with no assignment, no Changed is swallowed.
                         if (l_index >= 0)
                         {
+                            l_skipComboRefresh = true;// to avoid re-entrant when reverting combo box, this test solve it
                             l_cbBox.Active = l_index;
                         }
                         return;

@@ -217,22 +217,33 @@ namespace PritaRel.ConfigDescEditor
 
             WatchCursor();
 
-            // save tmp file
-            JsonConverter.WriteConfigDescTree(FileName + ".test", m_descFunc.Invoke());
-
-            // verify file can be loaded by cdb
-            DescTreeRoot tree = loadConfig(FileName + ".test", true);
-            if (tree == null)
+            try
             {
+                // save tmp file
+                JsonConverter.WriteConfigDescTree(FileName + ".test", m_descFunc.Invoke());
+
+                // verify file can be loaded by cdb
+                DescTreeRoot tree = loadConfig(FileName + ".test", true);
+                if (tree == null)
+                {
+                    DefaultCursor();
+                    return false;
+                }
+
+                // save
+                if (System.IO.File.Exists(FileName)) System.IO.File.Copy(FileName, FileName + ".old", true);
+                // The tree is fetched again here, so the written content is the current tree rather
+                // than the copy checked above.
+                JsonConverter.WriteConfigDescTree(FileName, m_descFunc.Invoke());
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                // A folder or file that can't be written: nothing more is written, and the user
+                // is told.
                 DefaultCursor();
+                m_win.UserInput.Show($"Error writing JSON description file '{Path.GetFileName(FileName)}' (File NOT saved) : \n{ex.Message}", @"Save Descriptor");
                 return false;
             }
-
-            // save
-            if (System.IO.File.Exists(FileName)) System.IO.File.Copy(FileName, FileName + ".old", true);
-            // The tree is fetched again here, so the written content is the current tree rather
-            // than the copy checked above.
-            JsonConverter.WriteConfigDescTree(FileName, m_descFunc.Invoke());
 
             DefaultCursor();
 

@@ -30,9 +30,8 @@ namespace PritaRel.ConfigDescEditor
             if (File.Exists(x_file))
             {
                 // Note: need ' after Name, otherwise will also select things like 'Class+Config_1'
-                // E.g. "//member[starts-with(@name, 'F:PritaRel.Config.Class.Field')]", if not it
-                // would also select "//member[starts-with(@name, 'F:PritaRel.Config.Class.FieldReadOnly')]"
-                // when searching for Field
+                // E.g. "//member[@name='F:PritaRel.Config.Class.Field']", a prefix match would
+                // also select "F:PritaRel.Config.Class.FieldReadOnly" when searching for Field
                 //  '@' retrieves an attribute value, e.g. member/@name 
                 XmlDocument doc = new XmlDocument();
                 // No resolver, so external entities and DTDs named in the file are never fetched.
@@ -44,10 +43,8 @@ namespace PritaRel.ConfigDescEditor
                 {
                     string xmlName = XmlDocUtils.getXmlName(member_);
                     xmlName = xmlName.Replace(@"+", @"."); // C# xml doc uses "." instead of Type "+"
-                    // This is a prefix match, so it relies on the name from getXmlName being
-                    // specific enough, as the note above explains. Only the first matching node is
-                    // used.
-                    var nodeMember = doc.SelectSingleNode(@"//member[starts-with(@name, '" + xmlName + @"')]");
+                    // The whole name must match, as the note above explains.
+                    var nodeMember = doc.SelectSingleNode(@"//member[@name='" + xmlName + @"']");
                     if (nodeMember != null)
                     {
                         // found, get documentation summary

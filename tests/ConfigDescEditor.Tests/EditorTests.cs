@@ -9,6 +9,22 @@ namespace PritaRel.ConfigDescEditor.Tests
     using Xunit;
 
     /// <summary>
+    /// A descriptor with what the default one lacks: a List of plain values, a dictionary, and
+    /// items whose constructor fills an inner list.
+    /// </summary>
+    public class PlainValuesDescriptor : DescTreeRoot
+    {
+        public List<string> Aliases = new List<string> { "a", "b", "a" };
+        public Dictionary<string, TaggedItem> Named = new Dictionary<string, TaggedItem>();
+        public IReadOnlyList<TaggedItem> Tagged = new List<TaggedItem> { new TaggedItem { Tags = new List<string> { "y", "z" }.AsReadOnly() } };
+    }
+
+    public class TaggedItem
+    {
+        public IReadOnlyList<string> Tags = new List<string> { "x" }.AsReadOnly();
+    }
+
+    /// <summary>
     /// The editor's jobs through DataInfo, on the default descriptor loaded and written back with
     /// JsonConverter, as MainWindow and Menu join them.
     /// </summary>
@@ -101,6 +117,10 @@ namespace PritaRel.ConfigDescEditor.Tests
             IReadOnlyList<DescTreeVar> l_saved = WriteBack(l_root).Devices[0].Variables;
             Assert.Equal(3, l_saved.Count);
             Assert.Equal(new object[] { DescTreeVar.VarType.Byte, 255L, 8 }, new object[] { l_saved[2].Type, l_saved[2].Max, l_saved[2].BitSize });
+
+            var l_plain = new PlainValuesDescriptor();
+            Child(new DataInfo(l_plain), "Named").AddArrayItem(typeof(KeyValuePair<string, TaggedItem>));
+            Assert.Equal(new[] { "x" }, l_plain.Named["New"].Tags);
         }
 
         [Fact]
@@ -117,6 +137,14 @@ namespace PritaRel.ConfigDescEditor.Tests
             Assert.Equal(new[] { "Device", "Device" }, l_saved.Select(d => d.Name));
             Assert.Equal(new[] { "Mode", "Counter" }, l_saved[0].Variables.Select(v => v.Name));
             Assert.Equal(new long[] { 255, 65535 }, l_saved[0].Variables.Select(v => v.Max));
+
+            var l_plain = new PlainValuesDescriptor();
+            DataInfo l_plainRoot = new DataInfo(l_plain);
+            DataInfo l_inserted = Child(l_plainRoot, "Aliases").Children[2].InsertArrayItem();
+            Assert.Equal(new[] { "a", "b", "", "a" }, l_plain.Aliases);
+            Assert.Equal(2, l_inserted.ArrayItemIndex);
+            Child(l_plainRoot, "Tagged").Children[0].InsertArrayItem(true);
+            Assert.Equal(new[] { "y", "z" }, l_plain.Tagged[0].Tags);
         }
 
         [Fact]
@@ -136,6 +164,10 @@ namespace PritaRel.ConfigDescEditor.Tests
 
             Assert.Equal("Mode", ((DescTreeVar)l_variables.Children[0].Data).Name);
             Assert.Equal(new[] { "Mode" }, WriteBack(l_root).Devices[0].Variables.Select(v => v.Name));
+
+            var l_plain = new PlainValuesDescriptor();
+            Assert.Equal(1, Child(new DataInfo(l_plain), "Aliases").Children[2].Move(true, ref l_moved));
+            Assert.Equal(new[] { "a", "a", "b" }, l_plain.Aliases);
         }
 
         [Fact]
@@ -164,6 +196,10 @@ namespace PritaRel.ConfigDescEditor.Tests
             Assert.Throws<InvalidOperationException>(() => l_devices.CreateData());
             l_devices.AddArrayItem(typeof(DeviceIndexData)).Children.Single(c => c.JsonName == "Variables").CreateData();
             Assert.Empty(Assert.Single(WriteBack(l_root).Devices).Variables);
+
+            var l_plain = new PlainValuesDescriptor { Aliases = null };
+            Child(new DataInfo(l_plain), "Aliases").CreateData();
+            Assert.Empty(l_plain.Aliases);
         }
 
         [Fact]
