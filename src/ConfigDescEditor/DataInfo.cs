@@ -465,13 +465,12 @@ namespace PritaRel.ConfigDescEditor
                     var l_list = (IList)Activator.CreateInstance(l_listType, Parent.Data);
                     // The item is found by this node's position, not by equality, so duplicate
                     // items move the right one.
-                    var l_index = l_arrayIndex;
                     var l_itemData = Data;
 
-                    l_list.RemoveAt(l_index);
-                    l_list.Insert(x_up ? l_index - 1 : l_index + 1, l_itemData);
+                    l_list.RemoveAt(l_arrayIndex);
+                    l_list.Insert(x_up ? l_arrayIndex - 1 : l_arrayIndex + 1, l_itemData);
 
-                    Parent.UpdateData(l_list.GetType().GetMethod("AsReadOnly").Invoke(l_list, null) as IList);
+                    Parent.UpdateData(l_list.GetType().GetMethod("AsReadOnly").Invoke(l_list, null));
                     var l_tmpDataInfo = Parent.m_children[l_newArrayIndex];
                     x_data[0] = Parent.m_children[l_newArrayIndex] = Parent.m_children[l_newArrayIndex + 1];
                     x_data[1] = Parent.m_children[l_newArrayIndex + 1] = l_tmpDataInfo;
@@ -479,11 +478,10 @@ namespace PritaRel.ConfigDescEditor
                 }
                 else if (Parent.Data is IList l_list) // List
                 {
-                    var l_index = l_arrayIndex;
                     var l_itemData = Data;
 
-                    l_list.RemoveAt(l_index);
-                    l_list.Insert(x_up ? l_index - 1 : l_index + 1, l_itemData);
+                    l_list.RemoveAt(l_arrayIndex);
+                    l_list.Insert(x_up ? l_arrayIndex - 1 : l_arrayIndex + 1, l_itemData);
 
                     var l_tmpDataInfo = Parent.m_children[l_newArrayIndex];
                     x_data[0] = Parent.m_children[l_newArrayIndex] = Parent.m_children[l_newArrayIndex + 1];
@@ -576,14 +574,12 @@ namespace PritaRel.ConfigDescEditor
             {
                 var l_listType = typeof(List<>).MakeGenericType(Parent.DataType.GenericTypeArguments);
                 var l_list = (IList)Activator.CreateInstance(l_listType, Parent.Data);
-                var l_childDataInfomationToinsert = l_index;
-                l_list.Insert(l_childDataInfomationToinsert , l_itemData);
-                Parent.UpdateData(l_list.GetType().GetMethod("AsReadOnly").Invoke(l_list, null) as IList);
+                l_list.Insert(l_index, l_itemData);
+                Parent.UpdateData(l_list.GetType().GetMethod("AsReadOnly").Invoke(l_list, null));
             }
             else if (Parent.Data is IList l_list) // List
             {
-                var l_childDataInfomationToinsert = l_index;
-                l_list.Insert(l_childDataInfomationToinsert, l_itemData);
+                l_list.Insert(l_index, l_itemData);
             }
             else // Dictionary
             {
@@ -694,7 +690,7 @@ namespace PritaRel.ConfigDescEditor
                         Parent.DataType.GetProperty("Max")?.SetValue(l_descTreeVar, l_defInfo.Max);
                         Parent.DataType.GetProperty("Default")?.SetValue(l_descTreeVar, l_defInfo.Default);
                         var l_bitSizeDataInfo = Parent.Children.First(x_f => x_f.JsonName == "BitSize");
-                        (l_bitSizeDataInfo.MemberInfo as FieldInfo)?.SetValue(l_bitSizeDataInfo.Parent.Data, ((DescTreeBitArrayNode)l_defInfo).BitSize);
+                        (l_bitSizeDataInfo.MemberInfo as FieldInfo)?.SetValue(l_bitSizeDataInfo.Parent.Data, l_defInfo.BitSize);
                         l_retVal = RefreshType.RefreshParent;
                     }
                 }
@@ -830,8 +826,7 @@ namespace PritaRel.ConfigDescEditor
                 var l_newArray = Array.CreateInstance(DataType.GetElementType(), l_array.Length + 1);
                 for (int i = 0; i < l_array.Length; i++)
                 {
-                    object l_name = l_array.GetValue(i);
-                    l_newArray.SetValue(l_name, i);
+                    l_newArray.SetValue(l_array.GetValue(i), i);
                 }
                 l_newArray.SetValue(l_itemData, l_array.Length);
                 UpdateData(l_newArray);
@@ -841,7 +836,7 @@ namespace PritaRel.ConfigDescEditor
                 var l_listType = typeof(List<>).MakeGenericType(DataType.GenericTypeArguments);
                 var l_list = (IList)Activator.CreateInstance(l_listType, Data);
                 l_list.Add(l_itemData);
-                UpdateData(l_list.GetType().GetMethod("AsReadOnly").Invoke(l_list, null) as IList);
+                UpdateData(l_list.GetType().GetMethod("AsReadOnly").Invoke(l_list, null));
             }
             else if (Data is IList l_list) // List
             {
@@ -905,10 +900,9 @@ namespace PritaRel.ConfigDescEditor
                 // as the shift flag.
                 for (int l_i = 0; l_i < l_array.Length; l_i++)
                 {
-                    var l_name = l_array.GetValue(l_i);
                     if (l_i != l_indexOfDataInfoRemove1)
                     {
-                        l_newArray.SetValue(l_name, l_i + (l_indexOfDataInfoRemove1 == -1 ? -1 : 0));
+                        l_newArray.SetValue(l_array.GetValue(l_i), l_i + (l_indexOfDataInfoRemove1 == -1 ? -1 : 0));
                     }
                     else
                     {
@@ -928,7 +922,7 @@ namespace PritaRel.ConfigDescEditor
                 var l_listType = typeof(List<>).MakeGenericType(DataType.GenericTypeArguments);
                 var l_list = (IList)Activator.CreateInstance(l_listType, Data);
                 l_list.RemoveAt(l_indexOfDataInfoRemove);
-                UpdateData(l_list.GetType().GetMethod("AsReadOnly").Invoke(l_list, null) as IList);
+                UpdateData(l_list.GetType().GetMethod("AsReadOnly").Invoke(l_list, null));
             }
             else if (m_children[l_indexOfDataInfoRemove].DataType.Name == typeof(KeyValuePair<,>).Name)
             {
@@ -972,7 +966,7 @@ namespace PritaRel.ConfigDescEditor
                 var l_listType = typeof(List<>).MakeGenericType(DataType.GenericTypeArguments);
                 var l_list = (IList)Activator.CreateInstance(l_listType, Data);
                 l_list[x_index] = x_item;
-                UpdateData(l_list.GetType().GetMethod("AsReadOnly").Invoke(l_list, null) as IList);
+                UpdateData(l_list.GetType().GetMethod("AsReadOnly").Invoke(l_list, null));
             }
             else // List
             {
