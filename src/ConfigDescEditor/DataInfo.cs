@@ -142,7 +142,7 @@ namespace PritaRel.ConfigDescEditor
         /// 1 = If the variable is in the m_NameToBeDisplayedInTree array.
         /// 2 = If the variable is in the m_NameToBeDisplayedInTree array and If the variable tree node parent is one of the string in m_ObjectToBeDisplayedInTree.
         /// </returns>
-        public byte IsNameToBeDisplayedInTree
+        public byte NameDisplayLevel
         {
             // Level 1 covers Name, ShortName and leaf array items. Level 2 needs both the parent's
             // type name in m_ObjectToBeDisplayedInTree and this node's name in
@@ -189,16 +189,16 @@ namespace PritaRel.ConfigDescEditor
                         l_displayName += $" : {Data}";
                     else
                     {
-                        var l_type = 0;
-                        // The lambda assigns l_type, so after FirstOrDefault it holds the level of
+                        var l_level = 0;
+                        // The lambda assigns l_level, so after FirstOrDefault it holds the level of
                         // the child that matched. That value decides which label format is used
                         // below.
-                        var l_firstChild = Children.FirstOrDefault(a => (l_type = a.IsNameToBeDisplayedInTree) > 0); //Récupère la valeur nécessaire pour le niveau d'affichage dans l'arbre +  l'élément que l'on souhaite afficher dans l'arbre.
+                        var l_firstChild = Children.FirstOrDefault(a => (l_level = a.NameDisplayLevel) > 0); //Récupère la valeur nécessaire pour le niveau d'affichage dans l'arbre +  l'élément que l'on souhaite afficher dans l'arbre.
                         if (l_firstChild != null)
                         {
                             if(IsArray)
                                 l_displayName += $" : (1st={l_firstChild.Data})";
-                            else if (l_type > 1)
+                            else if (l_level > 1)
                                 l_displayName += $" : {l_firstChild.DisplayName}={l_firstChild.Data}";
                             else
                                 l_displayName += $" : {l_firstChild.Data}";
@@ -586,15 +586,15 @@ namespace PritaRel.ConfigDescEditor
                 throw new InvalidOperationException("This dictionary variable can't be inserted into an array");
             }
 
-            var l_value = new DataInfo(Parent, DataType);
+            var l_itemInfo = new DataInfo(Parent, DataType);
             // The new node is inserted in Children at the same index as the data, before
             // AddChildren. AddChildren reads Data through ArrayItemIndex, so this order matters.
-            Parent.m_children.Insert(l_index, l_value);
-            l_value.AddChildren();
+            Parent.m_children.Insert(l_index, l_itemInfo);
+            l_itemInfo.AddChildren();
 
             if (x_paste)
-                l_value.CreateAndPasteItem(this);
-            return l_value;
+                l_itemInfo.CreateAndPasteItem(this);
+            return l_itemInfo;
         }
 
         public enum RefreshType
@@ -672,10 +672,10 @@ namespace PritaRel.ConfigDescEditor
                     else if (JsonName == "Type")
                     {
                         var l_defInfo = new DescTreeVar(l_descTreeVar.Type);
-                        var l_value2 = UserInput.Show(
+                        var l_answer = UserInput.Show(
                             "Desc. Tree Variable default values for this type will be loaded", "Property changed",
                             UserInputChoices.OkCancel, UserInputResponse.Cancel, MessageSeverity.None);
-                        if (l_value2 == UserInputResponse.Cancel)
+                        if (l_answer == UserInputResponse.Cancel)
                         {
                             (MemberInfo as FieldInfo)?.SetValue(Parent.Data, l_previousData);
                             (MemberInfo as PropertyInfo)?.SetValue(Parent.Data, l_previousData);
@@ -876,41 +876,41 @@ namespace PritaRel.ConfigDescEditor
             return l_itemInfo;
         }
 
-        public int RemoveArrayItem(DataInfo l_itemDataInfo)
+        public int RemoveArrayItem(DataInfo x_itemDataInfo)
         {
             if (!IsArray)
             {
                 throw new InvalidOperationException();
             }
             
-            var l_indexOfDataInfoRemove = m_children.IndexOf(l_itemDataInfo);
+            var l_indexOfDataInfoRemove = m_children.IndexOf(x_itemDataInfo);
             if (l_indexOfDataInfoRemove < 0)
             {
-                throw new ArgumentException(nameof(l_itemDataInfo));
+                throw new ArgumentException(nameof(x_itemDataInfo));
             }
 
             if (DataType.IsArray)
             {
                 var l_array = Data as Array;
                 var l_newArray = Array.CreateInstance(DataType.GetElementType(), l_array.Length - 1);
-                var l_indexOfDataInfoRemove1 = l_indexOfDataInfoRemove;
+                var l_indexToSkip = l_indexOfDataInfoRemove;
                 // Every item except the one at the removed index is copied, and the items after it
                 // are shifted down by one. Removing 1 from [a,b,c] gives [a,c].
-                // l_indexOfDataInfoRemove1 is set to -1 once the removed index is passed and acts
+                // l_indexToSkip is set to -1 once the removed index is passed and acts
                 // as the shift flag.
                 for (int l_i = 0; l_i < l_array.Length; l_i++)
                 {
-                    if (l_i != l_indexOfDataInfoRemove1)
+                    if (l_i != l_indexToSkip)
                     {
-                        l_newArray.SetValue(l_array.GetValue(l_i), l_i + (l_indexOfDataInfoRemove1 == -1 ? -1 : 0));
+                        l_newArray.SetValue(l_array.GetValue(l_i), l_i + (l_indexToSkip == -1 ? -1 : 0));
                     }
                     else
                     {
-                        l_indexOfDataInfoRemove1 = -1;
+                        l_indexToSkip = -1;
                     }
                 }
 
-                if (!(l_indexOfDataInfoRemove1 == -1))
+                if (!(l_indexToSkip == -1))
                 {
                     throw new InvalidOperationException();
                 }

@@ -639,7 +639,7 @@ namespace PritaRel
                     if (m_menu.FileChanged)
                     {
                         CheckAndChangeTitle();
-                        if (x_data.IsNameToBeDisplayedInTree > 0)
+                        if (x_data.NameDisplayLevel > 0)
                         {
                             // Depending on the kind of node, the tree row shows the item's own
                             // name or the parent's name.
