@@ -48,8 +48,7 @@ namespace PritaRel
             public MainWindow() : base(Gtk.WindowType.Toplevel)
             {
                 // set main thread 
-                var mainThread = new MainThread((l_action => Gtk.Application.Invoke((a, c) => l_action())));
-                FlexibleMessageBox.MainThreadHandle = mainThread;
+                FlexibleMessageBox.MainThreadHandle = new MainThread(x_action => Gtk.Application.Invoke((a, c) => x_action()));
                 // set user input prompt callback
                 UserInput = new UserInput((x_text, x_title, x_buttons) => FlexibleMessageBox.Show(x_text, x_title, x_buttons));
                 DataInfo.UserInput = UserInput;
@@ -95,7 +94,7 @@ namespace PritaRel
 
                 // Version
                 FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-                string l_version = String.Format(" Version : {0}.{1}.{2}.{3}", new object[] { fvi.FileMajorPart, fvi.FileMinorPart, fvi.FileBuildPart, fvi.FilePrivatePart });
+                string l_version = String.Format(" Version : {0}.{1}.{2}.{3}", fvi.FileMajorPart, fvi.FileMinorPart, fvi.FileBuildPart, fvi.FilePrivatePart);
                 HBox l_versHBox = new HBox();
                 l_mainVBox.Add(l_versHBox);
                 Label l_versionLabel = new Label(l_version);
@@ -265,7 +264,7 @@ namespace PritaRel
                     }
                 }
                 else
-                    UserInput.Show($"No Object is selected in the tree panel, impossible to move", "Move object");
+                    UserInput.Show("No Object is selected in the tree panel, impossible to move", "Move object");
             }
 
             HBox CreateGui(DescTreeRoot x_descTree)
@@ -335,10 +334,10 @@ namespace PritaRel
             void UpdateToolTipDictionary(DataInfo x_di)
             {
                 // load tool tips
-                string l_xlmPath = "PritaRel.Config.Xml";
+                string l_xmlPath = "PritaRel.Config.Xml";
                 // The whole help dictionary is rebuilt from the root's member list, so the x_di
                 // argument does not change the result.
-                m_toolTip = XmlConfigDoc.FillHelpFromXmlConfigDoc(l_xlmPath, m_dataInfoRoot.MemberInfoList);
+                m_toolTip = XmlConfigDoc.FillHelpFromXmlConfigDoc(l_xmlPath, m_dataInfoRoot.MemberInfoList);
             }
 
             void UpdatePropertiesBox(TreeIter x_iter)
