@@ -28,7 +28,7 @@ namespace PritaRel
             const int _PROP_MIN_HEIGHT = 25;
             const int _WIN_WIDTH = 1000;
             const string m_descFilename = "config-desc.json";
-            const string m_filename = " JSON Desc. File : ";
+            const string m_fileNameCaption = " JSON Desc. File : ";
             TreeView m_treeView;
             TreeStore m_treeStore;
             VBox m_propertiesCont;
@@ -105,7 +105,7 @@ namespace PritaRel
                 HBox l_fileNameHBox = new HBox();
                 l_mainVBox.Add(l_fileNameHBox);
                 // filename
-                m_fileNameLabel = new Label() { Markup = "<span font='12'><b>" + m_filename + "</b></span>" };
+                m_fileNameLabel = new Label() { Markup = "<span font='12'><b>" + m_fileNameCaption + "</b></span>" };
                 Alignment alFile = new Alignment(0.0f, 0.5f, 0f, 0f) { m_fileNameLabel };
                 l_fileNameHBox.Add(alFile);
 
@@ -156,7 +156,7 @@ namespace PritaRel
                 m_menu.OnFileNameChanged += (x_filename) =>
                 {
                     Title = "Json Config Desc Editor : " + System.IO.Path.GetFileName(x_filename);
-                    m_fileNameLabel.Markup = "<span font='12'><b>" + m_filename + "</b>" + x_filename + "</span>";
+                    m_fileNameLabel.Markup = "<span font='12'><b>" + m_fileNameCaption + "</b>" + x_filename + "</span>";
                 };
 
                 m_menu.OnEditMove += (x_up) => OnMove(x_up);
@@ -548,9 +548,9 @@ namespace PritaRel
                     l_nameTitle.SetSizeRequest(_PROP_MIN_WIDTH, _PROP_MIN_HEIGHT);
                     Alignment al = new Alignment(0.0f, 0.5f, 0f, 0f) { l_nameTitle };
                     l_titleBox.PackStart(al, false, false, _PROP_PADDING);
-                    l_nameTitle = new Label() { Markup = "<b>Value</b>" };
-                    l_nameTitle.SetAlignment(0.0f, 0.5f);
-                    l_titleBox.Add(l_nameTitle);
+                    Label l_valueTitle = new Label() { Markup = "<b>Value</b>" };
+                    l_valueTitle.SetAlignment(0.0f, 0.5f);
+                    l_titleBox.Add(l_valueTitle);
                     m_propertiesCont.Add(l_titleBox);
                     // Arrays show no value rows. A leaf edits its own value, and a non-leaf lists
                     // its leaf children, which have no tree rows of their own.
@@ -576,8 +576,8 @@ namespace PritaRel
             {
                 HBox l_propHBox = new HBox();
                 Widget l_label;
-                Widget l_lab = CreateLabel(x_dataInfo, out l_label);
-                l_propHBox.PackStart(l_lab, false, false, _PROP_PADDING);
+                Widget l_alignedLabel = CreateLabel(x_dataInfo, out l_label);
+                l_propHBox.PackStart(l_alignedLabel, false, false, _PROP_PADDING);
                 Widget l_propWidg;
                 string l_boxToolTip = "";
                 // Enums and bools get a drop-down list. Every other type is edited as text.
@@ -600,7 +600,7 @@ namespace PritaRel
                 if (Title[Title.Length - 1] != '*')
                 {
                     Title = Title + "*";
-                    m_fileNameLabel.Markup = "<span font='12'><b>" + m_filename + "</b>" + m_menu.FileName + "*</span>";
+                    m_fileNameLabel.Markup = "<span font='12'><b>" + m_fileNameCaption + "</b>" + m_menu.FileName + "*</span>";
                 }
             }
 
