@@ -378,8 +378,7 @@ namespace PritaRel.ConfigDescEditor
 
 
                 // board
-                var dtPartitionArray = tree.Board.Parameters;
-                foreach (DataTreeParameters dtParam in dtPartitionArray)
+                foreach (DataTreeParameters dtParam in tree.Board.Parameters)
                 {
                     ConfigUtils.WriteVariablesPath(Path.Combine(dir, string.Format(@"variables-path-{0}.csv", dtParam.Name)), dtParam.Parameters, @";");
                 }
@@ -412,13 +411,12 @@ namespace PritaRel.ConfigDescEditor
                     ConfigUtils.WriteVariablesPath(Path.Combine(dir, string.Format(@"variables-path-{0}.csv", dtArray.Name)), dtArray, @";");
                 }
                 // board
-                var dtPartitionArray = tree.Board.Parameters;
-                foreach (DataTreeParameters dtParam in dtPartitionArray)
+                foreach (DataTreeParameters dtParam in tree.Board.Parameters)
                 {
                     ConfigUtils.WriteVariablesPath(Path.Combine(dir, string.Format(@"variables-path-{0}.csv", dtParam.Name)), dtParam.Parameters, @";");
                 }
-                var dtUsbSettingsArray = tree.Board.UsbSettings;
-                ConfigUtils.WriteVariablesPath(Path.Combine(dir, string.Format(@"variables-path-{0}.csv", dtUsbSettingsArray.Name)), dtUsbSettingsArray.Settings, @";");
+                var dtUsbSettings = tree.Board.UsbSettings;
+                ConfigUtils.WriteVariablesPath(Path.Combine(dir, string.Format(@"variables-path-{0}.csv", dtUsbSettings.Name)), dtUsbSettings.Settings, @";");
 
                 m_win.UserInput.Show(@"Variables path file(s) saved", MessageSeverity.Information);
             }
