@@ -25,7 +25,7 @@ namespace PritaRel.ConfigDescEditor.Tests
     }
 
     /// <summary>
-    /// The editor's jobs through DataInfo, on the default descriptor loaded and written back with
+    /// What the editor does through DataInfo, on the default descriptor loaded and written back with
     /// JsonConverter, as MainWindow and Menu join them.
     /// </summary>
     public class EditorTests
